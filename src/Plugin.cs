@@ -15,6 +15,8 @@ namespace JellySpeed;
 /// </summary>
 public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
 {
+    private readonly ILogger<Plugin> _logger;
+
     public static Plugin? Instance { get; private set; }
     public override string Name => "JellySpeed";
     public override Guid Id => Guid.Parse("a7c3e9f1-b2d4-4e6a-8c0e-2f4a6b8d0e2c");
@@ -27,7 +29,17 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         // Set before injection so the instance is reachable as soon as construction begins
         // registering the loader; the empty string means no stylesheet is added.
         Instance = this;
+        _logger = logger;
         ScriptInjector.Inject(Name, Id.ToString(), "/JellySpeed/jellyspeed.js", "", appPaths, logger);
+    }
+
+    /// <summary>
+    /// Called by the server when the plugin is uninstalled: undoes the injection.
+    /// </summary>
+    public override void OnUninstalling()
+    {
+        ScriptInjector.Remove(Name, Id.ToString(), ApplicationPaths, _logger);
+        base.OnUninstalling();
     }
 
     /// <summary>

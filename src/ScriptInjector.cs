@@ -115,7 +115,7 @@ public static class ScriptInjector
             var cssTag = string.IsNullOrEmpty(cssSrc) ? "" : $@"<link plugin=""{pluginName}"" rel=""stylesheet"" href=""{cssSrc}"">";
             var injection = (cssTag.Length > 0 ? cssTag + "\n" : "") + scriptTag;
             // Every </body> match is replaced; if none exists the file is written back unchanged.
-            html = html.Replace("</body>", injection + "\n</body>", StringComparison.OrdinalIgnoreCase);
+            html = html.Replace("</body>", "\n" + injection + "\n</body>", StringComparison.OrdinalIgnoreCase);
 
             File.WriteAllText(htmlPath, html);
 
@@ -155,8 +155,7 @@ public static class ScriptInjector
             var type = AssemblyLoadContext.All.SelectMany(c => c.Assemblies)
                 .FirstOrDefault(a => a.FullName?.Contains("Jellyfin.Plugin.JavaScriptInjector", StringComparison.OrdinalIgnoreCase) == true)
                 ?.GetType("Jellyfin.Plugin.JavaScriptInjector.PluginInterface");
-            if (type == null) return;
-            type.GetMethod("UnregisterAllScriptsFromPlugin")?.Invoke(null, new object[] { pluginId });
+            type?.GetMethod("UnregisterAllScriptsFromPlugin")?.Invoke(null, new object[] { pluginId });
         }
         catch { /* JS Injector not installed */ }
 

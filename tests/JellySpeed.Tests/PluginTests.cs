@@ -54,7 +54,7 @@ public sealed class PluginTests : IDisposable
     }
 
     [Fact]
-    public void StartRegistersLoaderWithInjectorAndLeavesIndexHtml()
+    public void StartRegistersLoaderWithInjectorAndUninstallDropsIt()
     {
         WriteIndex("<html><body></body></html>");
         var injector = InjectorLoader.Load(collectible: true);
@@ -68,11 +68,29 @@ public sealed class PluginTests : IDisposable
             Assert.Equal(plugin.Id + "-loader", id);
             Assert.Contains("s.src='/JellySpeed/jellyspeed.js'", (string?)script["script"]);
             Assert.Equal("<html><body></body></html>", File.ReadAllText(IndexPath));
+
+            plugin.OnUninstalling();
+            Assert.Empty(scripts);
         }
         finally
         {
             injector.Unload();
         }
+    }
+
+    [Fact]
+    public void UninstallTakesTheTagOutOfAOneLineIndexHtml()
+    {
+        const string Page = "<html><head></head><body><div id=\"root\"></div></body></html>";
+        WriteIndex(Page);
+
+        var plugin = Start();
+        Assert.Contains("plugin=\"JellySpeed\"", File.ReadAllText(IndexPath));
+        plugin.OnUninstalling();
+
+        var html = File.ReadAllText(IndexPath);
+        Assert.DoesNotContain("plugin=\"JellySpeed\"", html);
+        Assert.Equal(Page, html.Replace("\n", ""));
     }
 
     [Fact]
