@@ -21,9 +21,8 @@
             first=true;
             entry={time:0,data:load(input,init)};
             cache.set(url,entry);
-            entry.data.then(function(d){
-                if(!d.response)entry.time=Date.now();else if(cache.get(url)===entry)cache.delete(url);
-            },function(){if(cache.get(url)===entry)cache.delete(url);});
+            var drop=function(){if(cache.get(url)===entry)cache.delete(url);};
+            entry.data.then(function(d){if(d.response)drop();else entry.time=Date.now();},drop);
         }
         return entry.data.then(function(d){
             if(!d.response)return new Response(d.body||null,d);
