@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Loader;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MediaBrowser.Common.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -115,7 +116,7 @@ public static class ScriptInjector
             var cssTag = string.IsNullOrEmpty(cssSrc) ? "" : $@"<link plugin=""{pluginName}"" rel=""stylesheet"" href=""{cssSrc}"">";
             var injection = (cssTag.Length > 0 ? cssTag + "\n" : "") + scriptTag;
             // Every </body> match is replaced; if none exists the file is written back unchanged.
-            html = html.Replace("</body>", "\n" + injection + "\n</body>", StringComparison.OrdinalIgnoreCase);
+            html = html.Replace("</body>", injection + "\n</body>", StringComparison.OrdinalIgnoreCase);
 
             File.WriteAllText(htmlPath, html);
 
@@ -163,11 +164,11 @@ public static class ScriptInjector
         {
             var htmlPath = Path.Combine(appPaths.WebPath ?? "", "index.html");
             if (!File.Exists(htmlPath)) return;
-            // Drops every line carrying this plugin's marker, which works because the injected
-            // tags were placed on lines of their own.
-            var lines = File.ReadAllText(htmlPath).Split('\n')
-                .Where(l => !l.Contains(@$"plugin=""{pluginName}""")).ToArray();
-            File.WriteAllText(htmlPath, string.Join('\n', lines));
+            // Drops every tag carrying this plugin's marker, with the line break the patch put after
+            // it, and keeps any markup that shares its line.
+            var html = Regex.Replace(File.ReadAllText(htmlPath),
+                @$"<(?:script|link) plugin=""{Regex.Escape(pluginName)}""[^>]*>(?:</script>)?\n?", "");
+            File.WriteAllText(htmlPath, html);
         }
         catch { /* File may be locked */ }
     }

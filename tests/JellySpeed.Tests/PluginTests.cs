@@ -88,9 +88,7 @@ public sealed class PluginTests : IDisposable
         Assert.Contains("plugin=\"JellySpeed\"", File.ReadAllText(IndexPath));
         plugin.OnUninstalling();
 
-        var html = File.ReadAllText(IndexPath);
-        Assert.DoesNotContain("plugin=\"JellySpeed\"", html);
-        Assert.Equal(Page, html.Replace("\n", ""));
+        Assert.Equal(Page, File.ReadAllText(IndexPath));
     }
 
     [Fact]
